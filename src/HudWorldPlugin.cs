@@ -135,7 +135,7 @@ namespace HudWorld
             // Session.Live's grace period only applies while this stays true.
             Session.WasLive = true;
 
-            Upgrades.Tick(options);
+            Upgrades.Tick(options, null);
 
             Clock.Tick(options);
 

@@ -21,7 +21,7 @@ namespace HudWorld
             // Any failed precondition hides everything, but Upgrades.Tick still runs with a null
             // map state so it can react to the hidden HUD.
             if (s == null || !s.Enabled.Value || !SemiFunc.RunIsLevel()
-                || RoundDirector.instance == null || s.Style.Value != HudStyle.Clean)
+                || RoundDirector.instance == null || s.Style.Value != HudStyle.Silver)
             {
                 Hide();
                 Upgrades.Tick(s, null);
