@@ -15,14 +15,14 @@ PlayerAvatar.Spawn("Bo", false, new Vector3(3f, 0f, 12f), 1002, 2).PlayerDeath()
 PlayerAvatar.Spawn("Cy", false, new Vector3(-40f, 0f, 5f), 1003, 3);
 Camera.main.transform.position = new Vector3(0f, 1.6f, 0f);
 
-ValuableObject vase = null;
+ValuableObject vase = null, clock = null;
 PhysGrabCart pushed = null;
 ItemVehicle hauler = null;
 RunManager.instance.ChangeLevel(GameSetup.Level("Headman Manor"));
 LevelGenerator.Instance.Generate(() =>
 {
     vase = GameSetup.Valuable("Valuable Vase", 1500f, new Vector3(1f, 0f, 6f));
-    GameSetup.Valuable("Valuable Clock", 3000f, new Vector3(-2f, 0f, 9f));
+    clock = GameSetup.Valuable("Valuable Clock", 3000f, new Vector3(-2f, 0f, 9f));
     GameSetup.Valuable("Valuable Piano", 8000f, new Vector3(5f, 0f, 20f));
     pushed = GameSetup.Cart(false, new Vector3(-3f, 0f, 8f));
     GameSetup.Cart(false, new Vector3(4f, 0f, 15f));
@@ -48,10 +48,11 @@ Host.Run(0.5f);
 Show("Map key held");
 Host.Hold(KeyCode.Tab, false);
 
+clock.GetComponent<PhysGrabObjectImpactDetector>().BreakRPC(500f, clock.transform.position, 1, true);
 vase.AddToDollarHaulList();
 RoundDirector.instance.ExtractionCompleted();
 Host.Run(3.5f);
-Show("A valuable hauled and an extraction completed");
+Show("A valuable broken, one hauled and an extraction completed");
 
 Host.Press(KeyCode.F2);
 Host.Step();

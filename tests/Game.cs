@@ -27,6 +27,25 @@ internal static class Game
 
     public static string ConfigPath => Path.Combine(Folder, "BepInEx", "config", "Sytelin.HudUiRepoWorld.cfg");
 
+    // A level of the run, built by the game's level generator: returns once its objects have
+    // started and generation is applied, with the local player at the origin facing +z.
+    public static void Level(string name, System.Action spawn)
+    {
+        if (Players.All is { Count: 0 })
+        {
+            Me = PlayerAvatar.Spawn("Ada", true, Vector3.zero, 1001, 1);
+            Camera.main.transform.position = new Vector3(0f, 1.6f, 0f);
+        }
+        RunManager.instance.ChangeLevel(GameSetup.Level(name));
+        LevelGenerator.Instance.Generate(spawn);
+        Host.Run(0.05f);
+    }
+
+    public static PlayerAvatar Me { get; private set; } = null!;
+
+    // Lets the hud refresh its list.
+    public static void Refresh() => Host.Run(HudWorldPlugin.Options.RefreshSeconds + 0.05f);
+
     public static void Stop(HudWorldPlugin plugin)
     {
         Object.Destroy(plugin.gameObject);
