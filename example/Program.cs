@@ -11,8 +11,8 @@ Chainloader.Start(Assembly.Load("HudUiRepoWorld"));
 Host.Run(0.5f);
 
 PlayerAvatar me = PlayerAvatar.Spawn("Ada", true, new Vector3(0f, 0f, 0f), 1001, 1);
-PlayerAvatar.Spawn("Bo", false, new Vector3(3f, 0f, 12f), 1002, 2).PlayerDeath();
-PlayerAvatar.Spawn("Cy", false, new Vector3(-40f, 0f, 5f), 1003, 3);
+PlayerAvatar.Spawn("Bo", false, new Vector3(-40f, 0f, 5f), 1002, 2).PlayerDeath();
+PlayerAvatar.Spawn("Cy", false, new Vector3(3f, 0f, 12f), 1003, 3);
 Camera.main.transform.position = new Vector3(0f, 1.6f, 0f);
 
 ValuableObject vase = null, clock = null;
@@ -57,6 +57,11 @@ Show("A valuable broken, one hauled and an extraction completed");
 Host.Press(KeyCode.F2);
 Host.Step();
 Show("F2 pressed");
+
+Host.Press(KeyCode.F2);
+GameDirector.instance.LevelCompleted = true;
+Host.Run(2f);
+Show("F2 pressed again, the level completed two seconds ago");
 
 static void Show(string step)
 {

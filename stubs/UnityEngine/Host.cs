@@ -230,6 +230,7 @@ namespace UnityEngine
             {
                 if (o.Destroyed || !(o is TMPro.TMP_Text t) || !t.isActiveAndEnabled) continue;
                 sb.Append("text ").Append(Path(t.transform)).Append(" [").Append(t.font != null ? t.font.name : "no font")
+                    .Append(t.color.a < 1f ? ", alpha " + t.color.a.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) : string.Empty)
                     .Append("] ").AppendLine((t.text ?? string.Empty).Replace("\n", "\\n"));
             }
             return sb.ToString();
