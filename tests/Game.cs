@@ -21,7 +21,8 @@ internal static class Game
         Directory.SetCurrentDirectory(Folder);
         GameSetup.Start();
         var plugin = (HudWorldPlugin)Chainloader.Start(typeof(HudWorldPlugin).Assembly).Single();
-        Host.Step();
+        // Past the grace a level left by the last test still has.
+        Host.Run(4.2f);
         return plugin;
     }
 
