@@ -1062,12 +1062,13 @@ internal sealed class SettingsPanel : MonoBehaviour
         }
         // The step follows the display format: "0" steps 1, "0.0" steps 0.1, anything else 0.05.
         float step = fmt == "0" ? 1f : fmt == "0.0" ? 0.1f : 0.05f;
-        float v = SliderRow(e, title, desc, e.Value, min, max, e.Value.ToString(fmt) + unit, dim);
+        float knob = SliderRow(e, title, desc, e.Value, min, max, e.Value.ToString(fmt) + unit, dim);
         // Snapping is relative to min. For example, with min 0.75, step 0.05 and value 0.83: 0.75
         // + round(1.6) × 0.05 = 0.85.
-        v = Mathf.Clamp(min + Mathf.Round((v - min) / step) * step, min, max);
-        // Approximately avoids writing back tiny float differences every pass.
-        if (!Mathf.Approximately(v, e.Value)) Set(e, v);
+        float v = Mathf.Clamp(min + Mathf.Round((knob - min) / step) * step, min, max);
+        // Only a knob that moved writes back, so a value off the step (the 0.96 opacity default)
+        // is not snapped on every pass; Approximately ignores tiny float differences.
+        if (!Mathf.Approximately(knob, e.Value)) Set(e, v);
     }
 
     private float SliderRow(ConfigEntryBase e, string title, string desc, float value, float min, float max, string shown, bool dim)

@@ -178,6 +178,8 @@ namespace UnityEngine
             PressedNow.Clear();
             MouseDown = false;
             LegacyInput = true;
+            Cursor.lockState = CursorLockMode.Locked;
+            Cursor.visible = false;
             Screen.SetResolution(1920, 1080, true);
             GUIUtility.hotControl = 0;
         }
