@@ -89,6 +89,8 @@ public class PlayerAvatar : MonoBehaviour
         playerDeathHead.triggeredPosition = head.transform.position;
         playerTransform.gameObject.SetActive(false);
         playerAvatarVisuals.gameObject.SetActive(false);
+        // The local player watches a living teammate from then on.
+        if (isLocal) new GameObject("Spectate Camera", typeof(SpectateCamera));
     }
 }
 
@@ -107,7 +109,12 @@ public class SpectateCamera : MonoBehaviour
     public PlayerAvatar player, playerOverride;
     public Camera MainCamera;
 
-    private void Awake() => instance = this;
+    private void Awake()
+    {
+        instance = this;
+        MainCamera = Camera.main;
+        player = GameDirector.instance.PlayerList.Find(p => p != null && !p.isLocal && !p.deadSet);
+    }
 }
 
 public class PlayerController : MonoBehaviour
