@@ -7,6 +7,7 @@ using BepInEx.Bootstrap;
 using UnityEngine;
 
 GameSetup.Start();
+StatsManager.instance.playerUpgrades[PlayerController.instance.playerSteamID] = new() { ["playerUpgradeHealth"] = 2, ["playerUpgradeSprint"] = 1 };
 Chainloader.Start(Assembly.Load("HudUiRepoWorld"));
 Host.Run(0.5f);
 

@@ -268,6 +268,9 @@ namespace HudWorld
             TextList.Destroy();
             BasicLook.Destroy();
             Upgrades.DropCanvas();
+            // The timer and the value HUD sit under the game's own HUD, so they go by hand.
+            Clock.Drop();
+            if (SilverHud.Root != null) Destroy(SilverHud.Root);
         }
     }
 }

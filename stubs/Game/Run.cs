@@ -20,9 +20,15 @@ public class RunManager : MonoBehaviour
 
     private void Awake() => instance = this;
 
-    /// <summary>Moves the run to a level: the last level's objects go and the change is logged.</summary>
+    /// <summary>Moves the run to a level: a completed level counts toward the run, the last level's
+    /// objects go and the change is logged.</summary>
     public void ChangeLevel(Level level)
     {
+        if (GameDirector.instance != null && GameDirector.instance.LevelCompleted)
+        {
+            levelsCompleted++;
+            GameDirector.instance.LevelCompleted = false;
+        }
         if (LevelGenerator.Instance != null) LevelGenerator.Instance.Clear();
         levelCurrent = level;
         Debug.Log("Changed level to: " + level.name);
