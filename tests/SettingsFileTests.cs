@@ -20,6 +20,7 @@ public class SettingsFileTests
                      "D2.Vehicle Display", "E. Truck Display", "F1.Panel Basics", "F2.Monster Stats", "F3.Value Stats",
                      "F4.Teammate Info", "Z.Settings Panel" })
             Assert.Contains("[" + section + "]", text);
+        Assert.Equal(plugin.Config.Count, Regex.Matches(text, "^[^#\\[\n].* = ", RegexOptions.Multiline).Count);
         Assert.Contains("# Acceptable value range: From 12 to 48\nTimer Font Size = 24", text);
         Assert.Contains("# Acceptable values: Map, Remaining\nClosed Map Display = Remaining", text);
 
