@@ -130,6 +130,9 @@ internal sealed class SettingsPanel : MonoBehaviour
         // Clearing the static flag stops the hover prefix from hiding hover once the panel is
         // gone.
         IsOpen = false;
+        // The hover guard goes with the panel, and the next panel patches it again.
+        new Harmony("Sytelin.HudUiRepoWorld.panel").UnpatchSelf();
+        _hoverPatched = false;
     }
 
     private void Toggle()
@@ -445,8 +448,8 @@ internal sealed class SettingsPanel : MonoBehaviour
     // not reach the game's menu buttons underneath.
     private void Awake()
     {
-        // The flag is static and set before trying, so the patch is attempted only once per
-        // session even if it fails or the component is created again.
+        // The flag is static and set before trying, so the patch is attempted only once while a
+        // panel lives, even if it fails or another panel component is created.
         if (_hoverPatched) return;
         _hoverPatched = true;
         try

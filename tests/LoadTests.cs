@@ -26,11 +26,13 @@ public class LoadTests
         Assert.Contains("Sytelin.HudUiRepoWorld.names", Owners(typeof(PlayerNameChecker), "Update"));
         Assert.Contains("Sytelin.HudUiRepoWorld.hud", Owners(typeof(RoundDirector), "Update"));
         Assert.Contains("Sytelin.HudUiRepoWorld.hud", Owners(typeof(StatsUI), "Fetch"));
+        Assert.Contains("Sytelin.HudUiRepoWorld.panel", Owners(typeof(SemiFunc), "UIMouseHover"));
 
         Game.Stop(plugin);
         Assert.Empty(Owners(typeof(ValuableObject), "AddToDollarHaulList"));
         Assert.Empty(Owners(typeof(PlayerNameChecker), "Update"));
         Assert.Empty(Owners(typeof(RoundDirector), "Update"));
         Assert.Empty(Owners(typeof(StatsUI), "Fetch"));
+        Assert.Empty(Owners(typeof(SemiFunc), "UIMouseHover"));
     }
 }
