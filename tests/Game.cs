@@ -47,6 +47,12 @@ internal static class Game
     // Lets the hud refresh its list.
     public static void Refresh() => Host.Run(HudWorldPlugin.Options.RefreshSeconds + 0.05f);
 
+    // Changes a value in the settings file, as a user edits it.
+    public static void Edit(string key, string value) =>
+        File.WriteAllText(ConfigPath, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(ConfigPath),
+            "^" + System.Text.RegularExpressions.Regex.Escape(key) + " = .*$", key + " = " + value,
+            System.Text.RegularExpressions.RegexOptions.Multiline));
+
     public static void Stop(HudWorldPlugin plugin)
     {
         Object.Destroy(plugin.gameObject);

@@ -7,9 +7,6 @@ namespace Tests;
 
 public class SettingsFileTests
 {
-    static void Edit(string key, string value) =>
-        File.WriteAllText(Game.ConfigPath, Regex.Replace(File.ReadAllText(Game.ConfigPath),
-            "^" + Regex.Escape(key) + " = .*$", key + " = " + value, RegexOptions.Multiline));
 
     [Fact]
     public void HoldsEveryEntryAndReadsAnEditBackAtTheNextStart()
@@ -24,9 +21,9 @@ public class SettingsFileTests
         Assert.Contains("# Acceptable value range: From 12 to 48\nTimer Font Size = 24", text);
         Assert.Contains("# Acceptable values: Map, Remaining\nClosed Map Display = Remaining", text);
 
-        Edit("Display Mode", "Basic");
-        Edit("Mod Version", "0.9.0");
-        Edit("Panel Key", "F5");
+        Game.Edit("Display Mode", "Basic");
+        Game.Edit("Mod Version", "0.9.0");
+        Game.Edit("Panel Key", "F5");
         Game.Stop(plugin);
         plugin = Game.Start(Game.Folder);
 

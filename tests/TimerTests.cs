@@ -37,9 +37,6 @@ public class TimerTests
         return plugin;
     }
 
-    static void Edit(string key, string value) =>
-        File.WriteAllText(Game.ConfigPath, Regex.Replace(File.ReadAllText(Game.ConfigPath),
-            "^" + Regex.Escape(key) + " = .*$", key + " = " + value, RegexOptions.Multiline));
 
     [Fact]
     public void TimerCountsTheLevelAndStopsAtItsEnd()
@@ -62,10 +59,10 @@ public class TimerTests
         string folder = Game.Folder;
         foreach (string style in new[] { "Silver", "RepoClassic", "Basic" })
         {
-            Edit("Timer Style Mode", style);
-            Edit("Timer Font Size", "40");
-            Edit("Timer Offset X (px)", "100");
-            Edit("Timer Offset Y (px)", "-20");
+            Game.Edit("Timer Style Mode", style);
+            Game.Edit("Timer Font Size", "40");
+            Game.Edit("Timer Offset X (px)", "100");
+            Game.Edit("Timer Offset Y (px)", "-20");
             // The Basic font is made once per game process; each start here is a new process.
             typeof(BasicLook).GetField("_tried", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
             int before = BepInEx.Logging.Logger.Lines.Count;
