@@ -16,13 +16,10 @@ namespace BepInEx.Configuration
         protected internal ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType,
             object defaultValue, ConfigDescription description)
         {
-            ConfigFile = configFile ?? throw new ArgumentNullException(nameof(configFile));
-            Definition = definition ?? throw new ArgumentNullException(nameof(definition));
-            SettingType = settingType ?? throw new ArgumentNullException(nameof(settingType));
+            ConfigFile = configFile;
+            Definition = definition;
+            SettingType = settingType;
             Description = description ?? new ConfigDescription(string.Empty);
-            AcceptableValueBase acceptable = Description.AcceptableValues;
-            if (acceptable != null && !SettingType.IsAssignableFrom(acceptable.ValueType))
-                throw new ArgumentException("The acceptable values are " + acceptable.ValueType.Name + ", the setting " + SettingType.Name + ".", nameof(description));
             DefaultValue = defaultValue;
         }
 
@@ -122,7 +119,6 @@ namespace BepInEx.Configuration
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin owner)
         {
-            if (configPath == null) throw new ArgumentNullException(nameof(configPath));
             ConfigFilePath = Path.GetFullPath(configPath);
             _owner = owner;
             if (File.Exists(ConfigFilePath)) Read();
@@ -148,14 +144,8 @@ namespace BepInEx.Configuration
         /// </summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description = null)
         {
-            if (!ValueText.Supports(typeof(T)))
-                throw new ArgumentException("Settings of type " + typeof(T).Name + " are not supported.", nameof(defaultValue));
             var definition = new ConfigDefinition(section, key);
-            if (_entries.TryGetValue(definition, out ConfigEntryBase existing))
-            {
-                if (existing is ConfigEntry<T> same) return same;
-                throw new InvalidOperationException(definition + " is already bound as " + existing.SettingType.Name + ".");
-            }
+            if (_entries.TryGetValue(definition, out ConfigEntryBase existing)) return (ConfigEntry<T>)existing;
 
             var entry = new ConfigEntry<T>(this, definition, defaultValue, description);
             int at = _stored.FindIndex(p => p.Key == definition);

@@ -12,22 +12,12 @@ namespace BepInEx.Configuration
     {
         public ConfigDefinition(string section, string key)
         {
-            Check(section, nameof(section));
-            Check(key, nameof(key));
             Section = section;
             Key = key;
         }
 
         public string Section { get; }
         public string Key { get; }
-
-        // The file is line based: a name must stay on one line and not read as a section or a value.
-        private static void Check(string name, string what)
-        {
-            if (name == null) throw new ArgumentNullException(what);
-            if (name.Trim() != name || name.IndexOfAny(new[] { '\n', '\r', '=', '[', ']' }) >= 0)
-                throw new ArgumentException("A setting's " + what + " cannot hold line breaks, '=', '[' or ']', or start or end with spaces: \"" + name + "\"", what);
-        }
 
         public bool Equals(ConfigDefinition other) =>
             !(other is null) && string.Equals(Section, other.Section, StringComparison.Ordinal)
@@ -75,10 +65,6 @@ namespace BepInEx.Configuration
     {
         public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
         {
-            if (minValue == null) throw new ArgumentNullException(nameof(minValue));
-            if (maxValue == null) throw new ArgumentNullException(nameof(maxValue));
-            if (minValue.CompareTo(maxValue) > 0)
-                throw new ArgumentException("The minimum is above the maximum.", nameof(minValue));
             MinValue = minValue;
             MaxValue = maxValue;
         }
@@ -105,8 +91,6 @@ namespace BepInEx.Configuration
     {
         public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
         {
-            if (acceptableValues == null) throw new ArgumentNullException(nameof(acceptableValues));
-            if (acceptableValues.Length == 0) throw new ArgumentException("The list holds no values.", nameof(acceptableValues));
             AcceptableValues = acceptableValues;
         }
 
@@ -125,9 +109,6 @@ namespace BepInEx.Configuration
     /// <summary>The text form of setting values, in the invariant culture.</summary>
     internal static class ValueText
     {
-        public static bool Supports(Type type) =>
-            type == typeof(bool) || type == typeof(int) || type == typeof(float) || type == typeof(string) || type.IsEnum;
-
         public static string Write(object value, Type type)
         {
             if (value == null) return string.Empty;
@@ -180,11 +161,7 @@ namespace BepInEx.Configuration
         /// <summary>A boxed value as <paramref name="type"/>: the same type as is, text parsed, numbers converted.</summary>
         public static object Convert(object value, Type type)
         {
-            if (value == null)
-            {
-                if (type.IsValueType) throw new ArgumentNullException(nameof(value), "A " + type.Name + " setting cannot be null.");
-                return null;
-            }
+            if (value == null) return null;
             if (type.IsInstanceOfType(value)) return value;
             if (value is string s && type != typeof(string))
             {

@@ -22,7 +22,7 @@ namespace BepInEx.Logging
     {
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName ?? throw new ArgumentNullException(nameof(sourceName));
+            SourceName = sourceName;
         }
 
         public string SourceName { get; }

@@ -32,8 +32,6 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin meta = GetType().GetCustomAttribute<BepInPlugin>();
-            if (meta == null)
-                throw new InvalidOperationException(GetType().FullName + " has no BepInPlugin attribute.");
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
             Logger = Logging.Logger.CreateLogSource(meta.Name);
         }

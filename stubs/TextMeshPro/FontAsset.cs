@@ -33,7 +33,7 @@ namespace TMPro
         private const string DistanceFieldName = "TextMeshPro/Distance Field";
         private static readonly string[] Properties =
         {
-            "_MainTex", "_FaceColor", "_FaceDilate", "_OutlineColor", "_OutlineWidth", "_OutlineSoftness",
+            "_FaceDilate", "_OutlineColor", "_OutlineWidth", "_OutlineSoftness",
             "_Bevel", "_UnderlayColor", "_UnderlayOffsetX", "_UnderlayOffsetY", "_UnderlayDilate",
             "_UnderlaySoftness", "_GlowColor", "_GlowPower", "_GlowOuter",
         };

@@ -109,13 +109,6 @@ namespace TMPro
             }
         }
 
-        /// <summary>The size the current text needs with no width limit, at the current fontSize.</summary>
-        public Vector2 GetPreferredValues() => GetPreferredValues(_text, 0f, 0f);
-
-        public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues(_text, width, height);
-
-        public Vector2 GetPreferredValues(string text) => GetPreferredValues(text, 0f, 0f);
-
         /// <summary>
         /// The (widest line, lines * line height) the given text needs at the current fontSize (never
         /// auto-sized), wrapped to the width when word wrapping is on; a width of 0 or less sets no limit.
