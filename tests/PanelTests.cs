@@ -138,6 +138,15 @@ public class PanelTests
         Host.Step();
         Assert.Empty(Labels());
         Game.Stop(plugin);
+
+        // A number naming no style, read from the file, shows as is; the next click gives the first style.
+        Game.Edit("Display Mode", "7");
+        plugin = Game.Start(Game.Folder);
+        new GameObject("Mods Menu").AddComponent<ModsMenu>();
+        Host.Step();
+        Click("7");
+        Assert.Equal(HudStyle.Silver, P.Style.Value);
+        Game.Stop(plugin);
     }
 
     static HudWorldPlugin OpenOn(string page)
@@ -146,6 +155,19 @@ public class PanelTests
         Key(KeyCode.F2);
         Click(page);
         return plugin;
+    }
+
+    [Fact]
+    public void TheWheelBringsARowBelowTheFoldIntoReach()
+    {
+        var plugin = OpenOn("Carts & vehicles");
+        Assert.False(Shown("Whole round"));
+        Host.Scroll(new Vector2(600f, 400f), 40f);
+        Host.Step();
+        Click("Whole round");
+        Host.Run(0.85f);
+        Assert.Contains("Show Always = true", Cfg);
+        Game.Stop(plugin);
     }
 
     [Fact]

@@ -24,6 +24,7 @@ public class SettingsFileTests
         Game.Edit("Display Mode", "Basic");
         Game.Edit("Mod Version", "0.9.0");
         Game.Edit("Panel Key", "F5");
+        Game.Edit("Closed Map Display", "Total");
         Game.Stop(plugin);
         plugin = Game.Start(Game.Folder);
 
@@ -31,6 +32,7 @@ public class SettingsFileTests
         text = File.ReadAllText(Game.ConfigPath);
         Assert.Contains("Mod Version = 1.3.0", text);
         Assert.Contains("Settings Panel = Press F5 anywhere", text);
+        Assert.Contains("Closed Map Display = Map", text);
         Game.Stop(plugin);
     }
 }

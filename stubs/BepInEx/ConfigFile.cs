@@ -140,7 +140,7 @@ namespace BepInEx.Configuration
 
         /// <summary>
         /// The entry for section and key: the one already bound, or a new one holding the value
-        /// stored in the file when that parses and is acceptable, else the default.
+        /// stored in the file, clamped to the acceptable values, when that parses, else the default.
         /// </summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description = null)
         {

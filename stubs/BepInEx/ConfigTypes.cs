@@ -54,7 +54,7 @@ namespace BepInEx.Configuration
 
         public Type ValueType { get; }
 
-        /// <summary>The nearest acceptable value; a value with none near stays as it is (and is not valid).</summary>
+        /// <summary>The nearest acceptable value: a range's bound, or a list's first value for an unlisted one.</summary>
         public abstract object Clamp(object value);
         public abstract bool IsValid(object value);
         /// <summary>The comment line the settings file shows for these values.</summary>
@@ -96,8 +96,8 @@ namespace BepInEx.Configuration
 
         public virtual T[] AcceptableValues { get; }
 
-        // A list has no nearest value: an unlisted value stays as it is, and IsValid refuses it.
-        public override object Clamp(object value) => value;
+        // A list has no nearest value: an unlisted value becomes the first listed one.
+        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
 
         public override bool IsValid(object value) =>
             value is T t && AcceptableValues.Any(a => a == null ? t == null : a.Equals(t));
@@ -149,9 +149,8 @@ namespace BepInEx.Configuration
             }
             if (type.IsEnum)
             {
-                // A bare number naming no member is refused, unless the enum is a set of flags.
+                // As Enum.Parse reads it: a name in any case, or any number, one naming no member too.
                 if (!Enum.TryParse(type, text, true, out object e)) return false;
-                if (!Enum.IsDefined(type, e) && !type.IsDefined(typeof(FlagsAttribute), false)) return false;
                 value = e;
                 return true;
             }

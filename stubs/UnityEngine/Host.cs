@@ -213,6 +213,10 @@ namespace UnityEngine
             Queued.Add(new Event(EventType.MouseUp, at) { button = 0 });
         }
 
+        /// <summary>One mouse wheel step at <paramref name="at"/>; a positive delta scrolls down.</summary>
+        public static void Scroll(Vector2 at, float delta) =>
+            Queued.Add(new Event(EventType.ScrollWheel, at) { delta = new Vector2(0f, delta) });
+
         public static void Drag(Vector2 from, Vector2 to)
         {
             Queued.Add(new Event(EventType.MouseDown, from) { button = 0 });

@@ -21,6 +21,7 @@ namespace UnityEngine
         public EventType rawType { get; }
         public KeyCode keyCode;
         public int button;
+        public Vector2 delta;
 
         public Event(EventType type, Vector2 screenMouse)
         {
@@ -544,6 +545,8 @@ namespace UnityEngine
 
         public static void EndArea() => CloseRoot();
 
+        private const float ScrollLine = 20f;
+
         public static Vector2 BeginScrollView(Vector2 scroll, params GUILayoutOption[] options) =>
             BeginScrollView(scroll, GUIStyle.none, GUIStyle.none);
 
@@ -551,6 +554,14 @@ namespace UnityEngine
         {
             Group g = NextGroup(new Group { Clips = true, ExpandW = true, ExpandH = true });
             g.Cursor = 0;
+            Event e = Event.current;
+            if (e != null && e.type == EventType.ScrollWheel && g.Rect.Contains(e.mousePosition))
+            {
+                // The wheel moves the view a fixed line height per step, within its content.
+                float content = g.Items.Count > 0 ? g.Items[g.Items.Count - 1].Rect.yMax + g.Items[g.Items.Count - 1].Margin.bottom : 0f;
+                scroll.y = Math.Max(0f, Math.Min(scroll.y + e.delta.y * ScrollLine, content - g.Rect.height));
+                e.Use();
+            }
             Open.Push(g);
             GUI.PushClip(g.Rect, scroll);
             return scroll;
