@@ -90,17 +90,10 @@ namespace BepInEx.Configuration
 
         internal override void Load(object value) => Take((T)value);
 
-        // Clamps through the acceptable values, refuses what they still do not accept, and stores
-        // the value; true when the value changed.
+        // Clamps through the acceptable values and stores the value; true when the value changed.
         private bool Take(T value)
         {
-            AcceptableValueBase acceptable = Description.AcceptableValues;
-            if (acceptable != null)
-            {
-                object clamped = acceptable.Clamp(value);
-                if (!acceptable.IsValid(clamped)) return false;
-                value = (T)clamped;
-            }
+            if (Description.AcceptableValues != null) value = (T)Description.AcceptableValues.Clamp(value);
             if (EqualityComparer<T>.Default.Equals(value, _value)) return false;
             _value = value;
             return true;
