@@ -163,12 +163,12 @@ namespace HudWorld
                 string name = null;
                 try
                 {
-                    // The first OS font whose name contains "noto" is taken, so any installed Noto
-                    // family can match.
+                    // The first OS font named Noto Sans Bold or Noto Sans is taken, so another Noto
+                    // family, such as an emoji or serif one, does not match.
                     string[] osFonts = Font.GetOSInstalledFontNames() ?? Array.Empty<string>();
                     foreach (string installed in osFonts)
-                        if (!string.IsNullOrEmpty(installed)
-                            && installed.IndexOf("noto", StringComparison.OrdinalIgnoreCase) >= 0)
+                        if (string.Equals(installed, "Noto Sans Bold", StringComparison.OrdinalIgnoreCase)
+                            || string.Equals(installed, "Noto Sans", StringComparison.OrdinalIgnoreCase))
                         {
                             name = installed;
                             break;

@@ -409,7 +409,7 @@ internal static class Carts
     }
 
     private static bool Active(PhysGrabber g) =>
-        g is not null && g.isActiveAndEnabled;
+        g != null && g.isActiveAndEnabled;
 }
 
 /// <summary>Union of the renderers, and when asked the colliders, under some roots whose

@@ -175,6 +175,7 @@ namespace HudWorld
             SetFloat(m, ShaderUtilities.ID_UnderlayOffsetY, -0.12f);
             SetFloat(m, ShaderUtilities.ID_UnderlayDilate, 0.10f);
             SetFloat(m, ShaderUtilities.ID_UnderlaySoftness, 0f);
+            m.EnableKeyword("UNDERLAY_ON");
             _crispGreen = m;
             return _crispGreen;
         }

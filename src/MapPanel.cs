@@ -239,9 +239,10 @@ internal static class MapPanel
             // panel's top and bottom.
             var sit = Mathf.Min(top, _bandHi + CounterGap);
             var sib = Mathf.Max(bottom, _bandLo - CounterGap);
-            // Info moves below the counters only when at least 60 units remain there.
+            // Info moves below the counters only when at least 60 units remain there, and only
+            // then do the enemies take the space above them.
             if (sib - bottom >= MinRegion) bandTop = sib;
-            if (hasMonsters && top - sit >= MinRegion)
+            if (hasMonsters && bandTop < top && top - sit >= MinRegion)
                 monstersBottom = sit;
             else if (hasMonsters)
             {

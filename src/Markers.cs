@@ -174,6 +174,13 @@ namespace HudWorld
             bool behind = sp.z <= 0.05f;
             float sx = sp.x;
             float sy = sp.y;
+            // A texture's pixels are scaled to the screen first, as in OnScreen.
+            var target = cam.targetTexture;
+            if (target != null && target.width > 0 && target.height > 0)
+            {
+                sx *= (float)Screen.width / target.width;
+                sy *= (float)Screen.height / target.height;
+            }
             if (behind)
             {
                 // mirror it, because the projection does not refuse behind the viewer
@@ -433,8 +440,8 @@ namespace HudWorld
         }
 
         // Two mates at the same point would sit on top of each other, so tags on one edge are
-        // pushed down until they no longer overlap. Order is by distance, then by height, so
-        // the order stays stable while they all stay put.
+        // pushed down until they no longer overlap. Order is by wanted height, then by distance,
+        // so a tag is only ever pushed below the ones that want to sit above it.
         private static void Stack(List<EdgeTag> tags, bool left)
         {
             if (tags.Count == 0)
@@ -444,9 +451,9 @@ namespace HudWorld
 
             tags.Sort(delegate (EdgeTag a, EdgeTag b)
             {
-                // Nearest first; ties go by wanted height, top first.
-                int byDist = a.Meters.CompareTo(b.Meters);
-                return byDist != 0 ? byDist : a.WantY.CompareTo(b.WantY);
+                // Top first; ties go by distance, nearest first.
+                int byHeight = a.WantY.CompareTo(b.WantY);
+                return byHeight != 0 ? byHeight : a.Meters.CompareTo(b.Meters);
             });
 
             var at = new Rect[tags.Count];

@@ -302,8 +302,8 @@ namespace HudWorld
             return rank;
         }
 
-        // The game's own name first, then the component's type name, then
-        // the object name.
+        // The game's own name first, then the enemy's type, then the
+        // object name.
         private static string SortName(Enemy e)
         {
             try
@@ -319,9 +319,8 @@ namespace HudWorld
                 // Sorting should not break when a field is missing.
             }
 
-            // The runtime class name of the component, which is what Canonical and Rank see when
-            // the parent gives no usable name.
-            string type = e.GetType().Name;
+            // The enemy's type, which is what Name shows when the parent gives no usable name.
+            string type = e.Type.ToString();
             if (!string.IsNullOrWhiteSpace(type))
             {
                 return type.Replace("(Clone)", string.Empty).Trim();

@@ -433,6 +433,7 @@ internal static class Registry
     {
         Valuables.AllowSweepNow();
         Carts.AllowSweepNow();
+        Vehicles.AllowSweepNow();
         Monsters.AllowSweepNow();
         Grabbers.AllowSweepNow();
         PrizeItems.AllowSweepNow();

@@ -187,6 +187,14 @@ public class LabelTests
         Host.Run(0.2f);
         Assert.True(Shown("<color=#44ff66> Cart1</color>"));
         Assert.True(Shown("<color=#44ff66> Cart2</color>"));
+
+        // A teammate who held the cart has left; the body still lists its grabber.
+        pulled.currentState = PhysGrabCart.State.Locked;
+        var gone = Mate("Bo", new Vector3(-2f, 0f, 9f), 1002, 2);
+        pulled.physGrabObject.playerGrabbing.Add(gone.physGrabber);
+        Object.Destroy(gone.gameObject);
+        Host.Run(0.2f);
+        Assert.True(Shown("<color=#ffd84d> Cart1</color>"));
         Game.Stop(plugin);
     }
 
@@ -252,6 +260,13 @@ public class LabelTests
         Host.Run(0.2f);
         Assert.False(Shown("<color=#ff0000>☠</color> <color=#3399ff>Bo</color>"));
         Assert.NotNull(At("<color=#cc4cff>Eve</color>"));
+
+        // Rendered into a half-size texture, a teammate past the right edge's margin gets a hint
+        // on that edge.
+        Camera.main.targetTexture = new RenderTexture(960, 540, 24);
+        Mate("Cy", new Vector3(12f, 0f, 10f), 1003, 3);
+        Host.Run(0.2f);
+        Assert.Equal(Screen.width - 8f, At("<color=#4ce64c>Cy</color>").Value.xMax, 1f);
         Game.Stop(plugin);
     }
 

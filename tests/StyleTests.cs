@@ -82,6 +82,16 @@ public class StyleTests
         Assert.True(Ink(info).hi < Ink(Shown("Haul")!).lo);
         Assert.True(Ink(info).lo > Ink(Shown("Player Count Text")!).hi);
 
+        // Counters low on the screen leave too little room under them: the rest goes under the
+        // monsters instead.
+        foreach (SemiUI counter in new SemiUI[] { GoalUI.instance, HaulUI.instance })
+        {
+            counter.transform.localPosition += new Vector3(0f, -300f, 0f);
+            counter.showPosition = counter.transform.localPosition;
+        }
+        Host.Run(0.5f);
+        Assert.True(Ink(info).hi < Ink(monsters).lo);
+
         Map(false);
         Assert.NotNull(Shown("Compact Value Text"));
         Assert.Null(Shown("Open Map Text"));
@@ -185,6 +195,8 @@ public class StyleTests
         TMP_Text level = ListLines().Single(t => t.text.StartsWith("Level:"));
         Assert.Equal("Level: 1 - Headman Manor", level.text);
         Assert.Equal(new Color(0f, 1f, 0f, 0.7f), level.color);
+        // With its dark underlay on.
+        Assert.True(level.fontSharedMaterial.IsKeywordEnabled("UNDERLAY_ON"));
         Game.Stop(plugin);
     }
 

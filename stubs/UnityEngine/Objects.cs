@@ -191,7 +191,10 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => !Destroyed && enabled && Owner != null && Owner.activeInHierarchy;
+        // A native property: read on a destroyed behaviour still held by reference, it throws.
+        public bool isActiveAndEnabled => Destroyed
+            ? throw new NullReferenceException("The " + GetType().Name + " has been destroyed.")
+            : enabled && Owner != null && Owner.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
