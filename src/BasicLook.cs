@@ -73,7 +73,7 @@ namespace HudWorld
                 byte[] bytes = ReadResource();
                 if (bytes == null || bytes.Length == 0)
                 {
-                    HudWorldPlugin.Log.LogWarning("HUD UI REPO WORLD: embedded Noto Sans Bold resource missing.");
+                    HudWorldPlugin.Log.LogWarning(HudWorldPlugin.Name + ": embedded Noto Sans Bold resource missing.");
                     return;
                 }
 
@@ -108,11 +108,11 @@ namespace HudWorld
 
                 if (_tmpFont == null)
                     HudWorldPlugin.Log.LogWarning(
-                        "HUD UI REPO WORLD: Basic font asset could not be created from embedded Noto Sans Bold (dynamic=" + systemRegistered + ").");
+                        HudWorldPlugin.Name + ": Basic font asset could not be created from embedded Noto Sans Bold (dynamic=" + systemRegistered + ").");
             }
             catch (Exception e)
             {
-                HudWorldPlugin.Log.LogWarning("HUD UI REPO WORLD failed to resolve Basic font: " + e.GetType().Name + ": " + e.Message);
+                HudWorldPlugin.Log.LogWarning(HudWorldPlugin.Name + " failed to resolve Basic font: " + e.GetType().Name + ": " + e.Message);
             }
         }
 
@@ -176,13 +176,13 @@ namespace HudWorld
                 }
                 catch (Exception e)
                 {
-                    HudWorldPlugin.Log.LogWarning("HUD UI REPO WORLD: failed enumerating OS fonts for basic font: " + e.GetType().Name);
+                    HudWorldPlugin.Log.LogWarning(HudWorldPlugin.Name + ": failed enumerating OS fonts for basic font: " + e.GetType().Name);
                 }
 
                 if (string.IsNullOrEmpty(name))
                 {
                     HudWorldPlugin.Log.LogWarning(
-                        "HUD UI REPO WORLD: embedded Noto Sans Bold not found in OS font list after registration.");
+                        HudWorldPlugin.Name + ": embedded Noto Sans Bold not found in OS font list after registration.");
                     return false;
                 }
 
@@ -190,7 +190,7 @@ namespace HudWorld
                 if (font == null)
                 {
                     HudWorldPlugin.Log.LogWarning(
-                        "HUD UI REPO WORLD: CreateDynamicFontFromOSFont returned null for '" + name + "'.");
+                        HudWorldPlugin.Name + ": CreateDynamicFontFromOSFont returned null for '" + name + "'.");
                     return false;
                 }
 
@@ -199,7 +199,7 @@ namespace HudWorld
             }
             catch (Exception e)
             {
-                HudWorldPlugin.Log.LogWarning("HUD UI REPO WORLD: failed to resolve dynamic basic font: " + e.GetType().Name);
+                HudWorldPlugin.Log.LogWarning(HudWorldPlugin.Name + ": failed to resolve dynamic basic font: " + e.GetType().Name);
                 return false;
             }
         }

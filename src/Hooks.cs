@@ -24,7 +24,7 @@ internal static class Hooks
     {
         // UnpatchSelf in Uninstall removes only the patches made under this id, so other patches
         // on the same game methods stay.
-        _harmony = new Harmony("Sytelin.HudUiRepoWorld.track");
+        _harmony = new Harmony(HudWorldPlugin.Guid + ".track");
 
         // Both the plain call and its RPC form are patched. InHaul is a set, so if both run for
         // one thing its key is held once and one removal drops it.

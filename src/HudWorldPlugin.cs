@@ -10,7 +10,7 @@ using UnityEngine;
 namespace HudWorld
 {
     // The plugin entry: installs the hooks and patches and drives the hud every frame.
-    [BepInPlugin("Sytelin.HudUiRepoWorld", "HUD UI REPO WORLD", "1.3.0")]
+    [BepInPlugin(Guid, Name, Version)]
     public sealed class HudWorldPlugin : BaseUnityPlugin
     {
         /// <summary>

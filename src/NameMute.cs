@@ -19,7 +19,7 @@ namespace HudWorld
             try
             {
                 // A separate id lets UnpatchSelf remove only these two patches.
-                _harmony = new Harmony("Sytelin.HudUiRepoWorld.names");
+                _harmony = new Harmony(HudWorldPlugin.Guid + ".names");
                 Skip(typeof(PlayerNameChecker), "Update", "CheckerUpdate");
                 Skip(typeof(WorldSpaceUIPlayerName), "Update", "LabelUpdate");
                 HudWorldPlugin.Log.LogInfo("Native teammate name display suppression patched.");

@@ -131,7 +131,7 @@ internal sealed class SettingsPanel : MonoBehaviour
         // gone.
         IsOpen = false;
         // The hover guard goes with the panel, and the next panel patches it again.
-        new Harmony("Sytelin.HudUiRepoWorld.panel").UnpatchSelf();
+        new Harmony(HudWorldPlugin.Guid + ".panel").UnpatchSelf();
         _hoverPatched = false;
     }
 
@@ -278,8 +278,8 @@ internal sealed class SettingsPanel : MonoBehaviour
 
     private void DrawWindow(int id)
     {
-        GUI.Label(new Rect(22f, 10f, 360f, 34f), "HUD UI REPO WORLD", _title);
-        GUI.Label(new Rect(300f, 22f, 120f, 20f), "v1.3.0", _small);
+        GUI.Label(new Rect(22f, 10f, 360f, 34f), HudWorldPlugin.Name, _title);
+        GUI.Label(new Rect(300f, 22f, 120f, 20f), "v" + HudWorldPlugin.Version, _small);
         string key = P.PanelKey.Value == KeyCode.None ? "" : P.PanelKey.Value.ToString() + " = close";
         GUI.Label(new Rect(_rect.width - 128f, 21f, 80f, 20f), key, _smallRight);
 
@@ -460,7 +460,7 @@ internal sealed class SettingsPanel : MonoBehaviour
                 HudWorldPlugin.Log?.LogWarning("Settings panel: SemiFunc.UIMouseHover not found, menu clicks may pass through the panel.");
                 return;
             }
-            new Harmony("Sytelin.HudUiRepoWorld.panel").Patch(method,
+            new Harmony(HudWorldPlugin.Guid + ".panel").Patch(method,
                 new HarmonyMethod(typeof(SettingsPanel), nameof(UIMouseHoverPrefix)));
         }
         catch (Exception ex)
@@ -689,8 +689,8 @@ internal sealed class SettingsPanel : MonoBehaviour
         });
         Card("About", () =>
         {
-            Hint("HUD UI REPO WORLD  v1.3.0");
-            Hint("Saved in BepInEx/config/Sytelin.HudUiRepoWorld.cfg");
+            Hint(HudWorldPlugin.Name + "  v" + HudWorldPlugin.Version);
+            Hint("Saved in BepInEx/config/" + HudWorldPlugin.Guid + ".cfg");
             Hint("The same settings are in the game's Mods menu (REPOConfig).");
         });
     }
