@@ -288,9 +288,9 @@ internal static class Carts
             int byZ = a.Value.z.CompareTo(b.Value.z);
             return byZ != 0 ? byZ : a.Key.CompareTo(b.Key);
         });
-        foreach (KeyValuePair<int, Vector3> hold in place)
+        foreach (KeyValuePair<int, Vector3> entry in place)
         {
-            numbers[hold.Key] = next++;
+            numbers[entry.Key] = next++;
         }
     }
 

@@ -25,23 +25,23 @@ internal sealed class Departure : MonoBehaviour
             return;
         }
 
-        var seen = on.GetComponent<Departure>();
+        var tap = on.GetComponent<Departure>();
         // Reuse a tap already on the object, so a thing in several rosters gets one component with
         // several fields set rather than one per roster.
-        if (!seen)
+        if (!tap)
         {
             try
             {
-                seen = on.gameObject.AddComponent<Departure>();
+                tap = on.gameObject.AddComponent<Departure>();
             }
             catch
             {
                 return;
             }
         }
-        if (seen)
+        if (tap)
         {
-            note(seen);
+            note(tap);
         }
     }
 

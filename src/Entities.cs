@@ -491,16 +491,16 @@ namespace HudWorld
             // The first non-empty roster only seeds Known; a later unseen ID triggers the reset
             // below.
             bool firstRoster = Known.Count == 0 && roster.Count > 0;
-            bool splice = false;
+            bool newcomer = false;
             foreach (PlayerAvatar p in roster)
             {
                 if (p != null && !Known.Contains(p.GetInstanceID()))
                 {
-                    splice = true;
+                    newcomer = true;
                     break;
                 }
             }
-            if (!firstRoster && !splice)
+            if (!firstRoster && !newcomer)
             {
                 return;
             }
@@ -593,7 +593,7 @@ namespace HudWorld
             {
                 return cached.Hex;
             }
-            string fallback = "ffffff";
+            string hex = "ffffff";
             try
             {
                 Color c = SemiFunc.PlayerGetColorMain(p);
@@ -603,7 +603,7 @@ namespace HudWorld
                     c.a = 1f;
                     // Six uppercase hex digits from Unity, lowered. Example: pure red gives
                     // "ff0000".
-                    fallback = ColorUtility.ToHtmlStringRGB(c).ToLowerInvariant();
+                    hex = ColorUtility.ToHtmlStringRGB(c).ToLowerInvariant();
                 }
             }
             catch
@@ -612,9 +612,9 @@ namespace HudWorld
             }
             if (slot >= 0)
             {
-                Tints[avatarId] = new Tint { Slot = slot, Hex = fallback, At = now };
+                Tints[avatarId] = new Tint { Slot = slot, Hex = hex, At = now };
             }
-            return fallback;
+            return hex;
         }
 
         // The equipped colour slot, colorsEquipped[5]. -1 means the game

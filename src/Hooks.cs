@@ -147,9 +147,9 @@ internal static class Hooks
 
         // Only valuables carry a ValuableObject; for any other grab object this is null and
         // DropValuable does nothing.
-        var off = __instance.GetComponent<ValuableObject>();
-        Ledger.OnGone(off);
-        Registry.DropValuable(off);
+        var valuable = __instance.GetComponent<ValuableObject>();
+        Ledger.OnGone(valuable);
+        Registry.DropValuable(valuable);
     }
 
     // Someone put something in the truck. The game does not tell us which thing, so the

@@ -157,7 +157,7 @@ namespace HudWorld
             }
 
             // Used as ListText's map flag: monster lines are kept only with the map up.
-            bool visible = useClassic && mapUp;
+            bool classicMapUp = useClassic && mapUp;
             if (_sinceRefresh >= options.RefreshSeconds)
             {
                 // Reset to zero rather than reduced, so a long frame causes one rebuild, not a
@@ -167,13 +167,13 @@ namespace HudWorld
 
                 if (useClassic)
                 {
-                    TextList.Refresh(options, ListText(visible), InfoText.Text);
+                    TextList.Refresh(options, ListText(classicMapUp), InfoText.Text);
                 }
             }
 
             // Runs every frame, not just on refresh; ListText's cache keeps this cheap between
             // rebuilds.
-            TextList.Show(useClassic && !string.IsNullOrWhiteSpace(ListText(visible)));
+            TextList.Show(useClassic && !string.IsNullOrWhiteSpace(ListText(classicMapUp)));
         }
 
         // The compact list, cut by its own rule before it renders.

@@ -35,12 +35,12 @@ internal static class InfoText
         var values = s.ValuesOn == null || s.ValuesOn.Value;
         var players = s.ListOn == null || s.ListOn.Value;
 
-        var sizes = monsters && s.MonstersPerType.Value;
-        var counts = monsters && s.MonstersTotal.Value;
+        var breakdown = monsters && s.MonstersPerType.Value;
+        var enemyTotal = monsters && s.MonstersTotal.Value;
         var playerCounts = players && s.ListCounts.Value;
         // The enemy survey runs only when one of the enemy lines is on. Per-type detail is asked
         // for only when the breakdown is shown.
-        Monsters.Survey(sizes || counts, sizes);
+        Monsters.Survey(breakdown || enemyTotal, breakdown);
 
         var lines = new List<string>(12);
         if (values)
@@ -77,10 +77,10 @@ internal static class InfoText
         _inSection = false;
         // Must equal the number of enemy lines written below, since MapPanel splits Text at this
         // count.
-        MonsterLines = (sizes ? Monsters.Breakdown.Count : 0) + (counts ? 1 : 0);
-        if (sizes)
+        MonsterLines = (breakdown ? Monsters.Breakdown.Count : 0) + (enemyTotal ? 1 : 0);
+        if (breakdown)
             foreach (var kv in Monsters.Breakdown) Line(s, kv.Key + ": " + kv.Value);
-        if (counts) Line(s, "Enemies: " + Monsters.Total);
+        if (enemyTotal) Line(s, "Enemies: " + Monsters.Total);
         // Clearing the flag makes the value lines a new section, set apart from the enemy lines.
         _inSection = false;
         foreach (var line in lines) Line(s, line);
@@ -103,20 +103,20 @@ internal static class InfoText
     private static void MoneyLine(Settings s, List<ValuableObject> live, bool progress, bool left,
         List<string> into)
     {
-        var ready = Ledger.Read(live, out var total, out var remaining);
+        var ready = Ledger.Read(live, out var mapValue, out var startValue);
         Haul.ReadHaulList();
         Haul.ReadCarts();
         // Until the ledger is ready, the percent shows 0 and the funds show 0.
-        var percent = ready ? Progression.Percent(live, total, remaining, out _, out _) : 0;
+        var percent = ready ? Progression.Percent(live, mapValue, startValue, out _, out _) : 0;
 
         if (!left)
         {
             into.Add("Extraction Progress: " + percent + "%");
             return;
         }
-        var onHand = s.CompactShowsRemaining;
-        var wallet = !ready ? 0 : onHand ? Progression.Uncollected(live) : total;
-        var line = (onHand ? "Map Remaining Funds" : "Map Total Funds") + ": " + Money.Format(wallet);
+        var showsRemaining = s.CompactShowsRemaining;
+        var funds = !ready ? 0 : showsRemaining ? Progression.Uncollected(live) : mapValue;
+        var line = (showsRemaining ? "Map Remaining Funds" : "Map Total Funds") + ": " + Money.Format(funds);
         if (progress) line += " / " + percent + "%";
         into.Add(line);
     }

@@ -222,10 +222,10 @@ internal static class MapPanel
         var left = right - Width;
         var top = cr.yMax - TopInset;
         var bottom = cr.yMin + BottomInset;
-        var note = SilverHud.PlayersTopIn(box);
+        var playersTop = SilverHud.PlayersTopIn(box);
         // NaN means no player list was found. When the list's top plus 4 lies below the default
         // bottom, the info block may reach down to it, but never below the box.
-        if (!float.IsNaN(note) && note + PlayersGap < bottom) bottom = Mathf.Max(cr.yMin, note + PlayersGap);
+        if (!float.IsNaN(playersTop) && playersTop + PlayersGap < bottom) bottom = Mathf.Max(cr.yMin, playersTop + PlayersGap);
 
         MeasureCounters(box, left, right, cr);
 
@@ -237,13 +237,13 @@ internal static class MapPanel
         {
             // Free space sits 12 units above and 12 units below the counters' span, clamped to the
             // panel's top and bottom.
-            var sit = Mathf.Min(top, _bandHi + CounterGap);
-            var sib = Mathf.Max(bottom, _bandLo - CounterGap);
+            var spaceAboveBottom = Mathf.Min(top, _bandHi + CounterGap);
+            var spaceBelowTop = Mathf.Max(bottom, _bandLo - CounterGap);
             // Info moves below the counters only when at least 60 units remain there, and only
             // then do the enemies take the space above them.
-            if (sib - bottom >= MinRegion) bandTop = sib;
-            if (hasMonsters && bandTop < top && top - sit >= MinRegion)
-                monstersBottom = sit;
+            if (spaceBelowTop - bottom >= MinRegion) bandTop = spaceBelowTop;
+            if (hasMonsters && bandTop < top && top - spaceAboveBottom >= MinRegion)
+                monstersBottom = spaceAboveBottom;
             else if (hasMonsters)
             {
                 var region = bandTop - bottom;
@@ -387,10 +387,10 @@ internal static class MapPanel
             var shift = new Vector3(target.x - baseLocal.x, target.y - baseLocal.y, 0f);
             var parent = shake.parent;
 
-            var a = float.MaxValue;
-            var b = float.MinValue;
-            var c = float.MaxValue;
-            var d = float.MinValue;
+            var minX = float.MaxValue;
+            var maxX = float.MinValue;
+            var minY = float.MaxValue;
+            var maxY = float.MinValue;
             for (int i = 0; i < 4; i++)
             {
                 // Bits 0 and 1 of i pick min or max of x and y, covering all four corners.
@@ -401,15 +401,15 @@ internal static class MapPanel
                 // given.
                 if (parent != null) world = parent.TransformPoint(parent.InverseTransformPoint(world) + shift);
                 var p = box.InverseTransformPoint(world);
-                a = Mathf.Min(a, p.x);
-                b = Mathf.Max(b, p.x);
-                c = Mathf.Min(c, p.y);
-                d = Mathf.Max(d, p.y);
+                minX = Mathf.Min(minX, p.x);
+                maxX = Mathf.Max(maxX, p.x);
+                minY = Mathf.Min(minY, p.y);
+                maxY = Mathf.Max(maxY, p.y);
             }
             // A counter outside the panel's columns or outside the box does not widen the band.
-            if (b < left || a > right || d < cr.yMin || c > cr.yMax) return false;
-            lo = Mathf.Min(lo, c);
-            hi = Mathf.Max(hi, d);
+            if (maxX < left || minX > right || maxY < cr.yMin || minY > cr.yMax) return false;
+            lo = Mathf.Min(lo, minY);
+            hi = Mathf.Max(hi, maxY);
             return true;
         }
         catch

@@ -318,11 +318,11 @@ namespace HudWorld
         {
             GUIStyle look = Style(Bright, size, false);
             GUIStyle shade = Style(Shadow, size, true);
-            Vector2 place = Measure(size, text);
+            Vector2 measured = Measure(size, text);
 
             // Text plus 18 px of padding, kept within 90..330 px.
-            float w = Mathf.Clamp(place.x + 18f, 90f, 330f);
-            float h = place.y + 6f;
+            float w = Mathf.Clamp(measured.x + 18f, 90f, 330f);
+            float h = measured.y + 6f;
             // The box's bottom sits 6 px above the anchor point.
             var r = new Rect(at.x - w / 2f, at.y - h - 6f, w, h);
 
@@ -413,21 +413,21 @@ namespace HudWorld
             // The cap never drops below 120 px, even on a very narrow screen.
             float cap = Mathf.Max(120f, Screen.width - 8f);
 
-            Vector2 place = Measure(size, text);
+            Vector2 measured = Measure(size, text);
             // The size shrinks one point at a time down to 10. Every size tried is cached, so
             // later frames cost only lookups.
-            while (size > 10 && place.x + 14f > cap)
+            while (size > 10 && measured.x + 14f > cap)
             {
                 size -= 1;
-                place = Measure(size, text);
+                measured = Measure(size, text);
             }
 
             return new EdgeTag
             {
                 Plain = text,
                 Rich = mate.Rich(meters),
-                W = Mathf.Clamp(place.x + 14f, 72f, cap),
-                H = place.y + 4f,
+                W = Mathf.Clamp(measured.x + 14f, 72f, cap),
+                H = measured.y + 4f,
                 Look = Style(Bright, size, false),
                 Shade = Style(Shadow, size, true)
             };

@@ -357,12 +357,12 @@ namespace HudWorld
         private static void DropMissing()
         {
             // IDs the registry still holds; anything cached outside this set is dropped.
-            HashSet<int> past = new HashSet<int>();
+            HashSet<int> present = new HashSet<int>();
             foreach (Enemy enemy in Registry.Monsters.Items)
             {
                 if (enemy != null)
                 {
-                    past.Add(enemy.GetInstanceID());
+                    present.Add(enemy.GetInstanceID());
                 }
             }
 
@@ -370,7 +370,7 @@ namespace HudWorld
             // throws.
             foreach (int id in new List<int>(NameOf.Keys))
             {
-                if (!past.Contains(id))
+                if (!present.Contains(id))
                 {
                     NameOf.Remove(id);
                 }
@@ -378,7 +378,7 @@ namespace HudWorld
 
             foreach (int id in new List<int>(RankOf.Keys))
             {
-                if (!past.Contains(id))
+                if (!present.Contains(id))
                 {
                     RankOf.Remove(id);
                 }

@@ -285,12 +285,12 @@ internal static class Registry
             return;
         }
 
-        var rarity = o.GetComponent<CosmeticWorldObject>();
-        if (rarity == null)
+        var cosmetic = o.GetComponent<CosmeticWorldObject>();
+        if (cosmetic == null)
         {
-            rarity = o.GetComponentInParent<CosmeticWorldObject>();
+            cosmetic = o.GetComponentInParent<CosmeticWorldObject>();
         }
-        var tier = rarity != null ? (int)rarity.rarity : 4;
+        var tier = cosmetic != null ? (int)cosmetic.rarity : 4;
         // Example: rarity 2 adds to counts[2]; a tier of 7, or no CosmeticWorldObject at all, adds
         // to counts[4].
         counts[tier is >= 0 and < 4 ? tier : 4]++;

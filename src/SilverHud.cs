@@ -229,17 +229,17 @@ namespace HudWorld
             // Outside a level the snapshot has Compact and Panel false, so Tick hides.
             if (!SemiFunc.RunIsLevel() || d == null) return v;
 
-            List<ValuableObject> things = World.Valuables(true);
-            float map, left;
-            Ledger.Read(things, out map, out left);
+            List<ValuableObject> valuables = World.Valuables(true);
+            float map, start;
+            Ledger.Read(valuables, out map, out start);
             v.Map = map;
             Haul.ReadHaulList();
             Haul.ReadCarts();
             // Each haul key is counted once, even when several valuables share it.
-            HashSet<int> tasks = new HashSet<int>();
-            foreach (ValuableObject it in things)
+            HashSet<int> counted = new HashSet<int>();
+            foreach (ValuableObject it in valuables)
             {
-                if (it == null || !Ledger.Priced(it) || !tasks.Add(Registry.HaulKey(it))) continue;
+                if (it == null || !Ledger.Priced(it) || !counted.Add(Registry.HaulKey(it))) continue;
                 v.Collectible++;
                 // Items handed in or sitting in a cart count as collected; only the remaining ones
                 // add to Left.
@@ -247,9 +247,7 @@ namespace HudWorld
                 else v.Left += Ledger.Now(it);
             }
 
-            float need;
-            bool won;
-            v.Percent = Progression.Percent(things, map, left, out need, out won);
+            v.Percent = Progression.Percent(valuables, map, start, out _, out _);
 
             Players.Counts(out v.Total, out v.Alive, out v.Dead);
 

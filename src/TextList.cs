@@ -173,20 +173,20 @@ internal static class TextList
     {
         try
         {
-            RectTransform? ws = HudRoot();
-            if (ws == null)
+            RectTransform? root = HudRoot();
+            if (root == null)
             {
                 return size;
             }
-            Rect wsr = ws.rect;
-            float right = wsr.xMax + at.x;
+            Rect rootRect = root.rect;
+            float right = rootRect.xMax + at.x;
             float left = right - width;
-            float bottom = wsr.yMin + at.y;
+            float bottom = rootRect.yMin + at.y;
             float counters = float.MaxValue;
             float high = float.MinValue;
             bool any;
-            any = MapPanel.Counter(GoalUI.instance, ws, left, right, wsr, ref counters, ref high);
-            any |= MapPanel.Counter(HaulUI.instance, ws, left, right, wsr, ref counters, ref high);
+            any = MapPanel.Counter(GoalUI.instance, root, left, right, rootRect, ref counters, ref high);
+            any |= MapPanel.Counter(HaulUI.instance, root, left, right, rootRect, ref counters, ref high);
             // No counter found, or counters at or below the list's bottom, leaves the size alone.
             if (!any || counters <= bottom)
             {

@@ -124,7 +124,7 @@ namespace HudWorld
                 }
                 bool racer = v.isRacingVehicle;
                 Vector3 at = v.transform.position;
-                float meters = (origin - at).magnitude;
+                float distance = (origin - at).magnitude;
                 int id = v.GetInstanceID();
                 int number;
                 if (!Numbers.TryGetValue(id, out number))
@@ -138,8 +138,8 @@ namespace HudWorld
                 }
                 RideTag tag = Pool[Shown.Count];
                 tag.Name = (racer ? "Scout" : "Hauler") + number;
-                tag.Distance = meters;
-                tag.Meters = Mathf.RoundToInt(meters);
+                tag.Distance = distance;
+                tag.Meters = Mathf.RoundToInt(distance);
                 // Green when any seat holds a player, yellow otherwise.
                 tag.Color = Occupied(v) ? "44ff66" : "ffd84d";
                 tag.LabelAt = at + Vector3.up * -0.5f;
