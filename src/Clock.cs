@@ -107,7 +107,7 @@ internal static class Clock
         // With the default size 24 this gives 36. The basic font is then 26 (36 × 0.7225 = 26.01,
         // rounded) and the HUD font is 15 (36 / 3 × 1.25). Both are kept at 6 or more.
         var scaled = Mathf.RoundToInt(size * 1.5f);
-        var style = (ClockStyle)(s.ClockLook != null ? (int)s.ClockLook.Value : 0);
+        var style = s.ClockLook != null ? s.ClockLook.Value : ClockStyle.Silver;
         if (style == ClockStyle.Basic)
         {
             Show(_hudText, false);

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using HarmonyLib;
-using Photon.Pun;
-using UnityEngine;
 
 namespace HudWorld;
 

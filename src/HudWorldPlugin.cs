@@ -1,10 +1,7 @@
 using System;
 using System.Reflection;
 using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
-using Photon.Pun;
-using TMPro;
 using UnityEngine;
 
 namespace HudWorld

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 using TMPro;
 using UnityEngine;
@@ -23,10 +24,10 @@ internal static class MapPanel
     private const float FontMax = 16f;
     private const float LineSpacing = -6f;
     private static readonly StringBuilder Out = new StringBuilder(1024);
-    private static readonly System.Collections.Generic.HashSet<string> TwoColumnNames =
-        new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
-    private static readonly System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> Waiting =
-        new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>>();
+    private static readonly HashSet<string> TwoColumnNames =
+        new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    private static readonly List<KeyValuePair<string, string>> Waiting =
+        new List<KeyValuePair<string, string>>();
     private static GameObject _panel;
     private static Image _backing;
     private static TextMeshProUGUI _info;
@@ -184,7 +185,7 @@ internal static class MapPanel
             // Paired names wait so they can be set two to a row. Any other line first writes out
             // the waiting names, which keeps the order.
             if (twoColumn && TwoColumnNames.Contains(label))
-                Waiting.Add(new System.Collections.Generic.KeyValuePair<string, string>(label, value));
+                Waiting.Add(new KeyValuePair<string, string>(label, value));
             else
             {
                 Flush(ref twoColumn);
@@ -279,7 +280,7 @@ internal static class MapPanel
     /// <summary>
     /// What a block needs at its biggest size, with a per-line estimate when it cannot be measured.
     /// </summary>
-    private static float Needed(TMPro.TextMeshProUGUI t, string text)
+    private static float Needed(TextMeshProUGUI t, string text)
     {
         var measured = 0f;
         try

@@ -310,7 +310,7 @@ namespace HudWorld
             float dist = Vector3.Distance(Players.Origin(me, Players.Alive(me)), truck);
             int size = ShrinkWithDistance(20, dist, 42);
             // The colour is hex without '#', because Tag adds it.
-            Tag(gui, "Truck " + Mathf.RoundToInt(dist).ToString() + "m", "ffd84d", size);
+            Tag(gui, "Truck " + Mathf.RoundToInt(dist) + "m", "ffd84d", size);
         }
 
         // One coloured tag with a shadow, centred just above the given point.

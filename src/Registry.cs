@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Photon.Pun;
 using UnityEngine;
 
 namespace HudWorld;
@@ -597,11 +596,7 @@ internal static class Haul
     static void Remember(HashSet<object> set, object o)
     {
         set.Add(o);
-        var owner = o as GameObject;
-        if (!(o is GameObject))
-        {
-            owner = (o as Component)?.gameObject;
-        }
+        var owner = o as GameObject ?? (o as Component)?.gameObject;
         if (owner != null)
         {
             set.Add(owner);

@@ -1,8 +1,5 @@
-using BepInEx.Logging;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Localization;
-using UnityEngine.UI;
 
 namespace HudWorld
 {
@@ -43,7 +40,7 @@ namespace HudWorld
         public static bool HudShowing(bool unknown)
         {
             TMP_Text sample = HudSample();
-            if (sample == null || (sample.canvas == null))
+            if (sample == null || sample.canvas == null)
             {
                 return unknown;
             }

@@ -307,11 +307,11 @@ namespace HudWorld
             // the first member.
             int here = Array.IndexOf(all, typed.Value);
 
-            UnityEngine.GUILayout.BeginHorizontal();
-            UnityEngine.GUILayout.Label(entry.Definition.Key, UnityEngine.GUILayout.ExpandWidth(true));
-            if (UnityEngine.GUILayout.Button(typed.Value.ToString(), UnityEngine.GUILayout.Width(140f)))
+            GUILayout.BeginHorizontal();
+            GUILayout.Label(entry.Definition.Key, GUILayout.ExpandWidth(true));
+            if (GUILayout.Button(typed.Value.ToString(), GUILayout.Width(140f)))
                 typed.Value = all[(here + 1) % all.Length];
-            UnityEngine.GUILayout.EndHorizontal();
+            GUILayout.EndHorizontal();
         };
     }
 }

@@ -184,8 +184,7 @@ internal static class TextList
             float bottom = rootRect.yMin + at.y;
             float counters = float.MaxValue;
             float high = float.MinValue;
-            bool any;
-            any = MapPanel.Counter(GoalUI.instance, root, left, right, rootRect, ref counters, ref high);
+            bool any = MapPanel.Counter(GoalUI.instance, root, left, right, rootRect, ref counters, ref high);
             any |= MapPanel.Counter(HaulUI.instance, root, left, right, rootRect, ref counters, ref high);
             // No counter found, or counters at or below the list's bottom, leaves the size alone.
             if (!any || counters <= bottom)
@@ -654,10 +653,9 @@ internal static class TextList
     {
         Strip.Clear();
         bool tag = false;
-        string s = line;
-        for (int i = 0; i < s.Length; i++)
+        for (int i = 0; i < line.Length; i++)
         {
-            char c = s[i];
+            char c = line[i];
             if (c == '<')
             {
                 tag = true;

@@ -1,7 +1,6 @@
 using System.Text;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
